@@ -8,6 +8,10 @@ using Microsoft.Win32;
 
 namespace PeldaRia
 {
+    // How a step is going: progress is the bar's fraction, below 0 for a step of unknown
+    // length; cancellable says whether Cancel can still stop the work.
+    delegate void Report(string status, double progress, bool cancellable);
+
     // Fetches the latest build of each product, lays it down in the folder chosen at
     // install time, and registers it with Windows so it appears in Apps & Features.
     internal sealed class Engine

@@ -79,6 +79,9 @@ namespace PeldaRia
         }
     }
 
+    // Install comes first, so it is what a start without switches does.
+    enum Mode { Install, Update, Uninstall }
+
     sealed class Options
     {
         public Mode Mode;
