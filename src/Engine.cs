@@ -349,9 +349,9 @@ namespace PeldaRia
         string Extract(string zip, string staging)
         {
             report("Unpacking Bravara for Windows…", 0, true);
-            // The trailing backslash stops a sibling such as Desktop.newer from passing the prefix
+            // The trailing separator stops a sibling such as Desktop.newer from passing the prefix
             // test.
-            var prefix = Path.GetFullPath(staging).TrimEnd('\\') + "\\";
+            var prefix = Path.GetFullPath(staging).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             try
             {
                 using (var archive = ZipFile.OpenRead(zip))

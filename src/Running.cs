@@ -24,7 +24,7 @@ namespace PeldaRia
         // One whose path can no longer be read still counts as running.
         public static bool Desktop(string root)
         {
-            var exe = Path.GetFullPath(Paths.DesktopDir(root)).TrimEnd('\\') + "\\";
+            var exe = Path.GetFullPath(Paths.DesktopDir(root)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             int session = Session;
             foreach (var p in Process.GetProcessesByName("Bravara"))
                 using (p)

@@ -10,7 +10,7 @@ namespace PeldaRia
     {
         public static void Make(string lnk, string target, string arguments, string workingDir, string description)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(lnk));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(lnk)));
             var shellType = Type.GetTypeFromProgID("WScript.Shell");
             var shell = Activator.CreateInstance(shellType);
             try

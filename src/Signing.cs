@@ -222,8 +222,8 @@ namespace PeldaRia
         {
             // A trailing separator is added to both paths so that C:\Users\ab does not match
             // C:\Users\abc.
-            var profile = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).TrimEnd('\\') + '\\';
-            var full = Path.GetFullPath(path).TrimEnd('\\') + '\\';
+            var profile = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return full.StartsWith(profile, StringComparison.OrdinalIgnoreCase);
         }
     }
