@@ -17,8 +17,8 @@ namespace PeldaRia {
     // bytes made in Node with a test key.
     private const string Sample = "{\"updatedAt\":\"2026-11-01T00:00:00.000Z\",\"setup\":{\"version\":\"1.1.0\",\"file\":\"downloads/setup/PeldaRia-1.1.0.exe\",\"sha256\":\"0000000000000000000000000000000000000000000000000000000000000000\",\"bytes\":40960},\"tallySetup\":{\"version\":\"1.1.0\",\"file\":\"downloads/setup/BravaraTallySetup-1.1.0.exe\",\"sha256\":\"0000000000000000000000000000000000000000000000000000000000000000\",\"bytes\":40960},\"desktop\":{\"version\":\"0.1.1\",\"file\":\"downloads/desktop/bravara-desktop-0.1.1.zip\",\"sha256\":\"0000000000000000000000000000000000000000000000000000000000000000\",\"bytes\":167772160,\"unpackedBytes\":331350016},\"tally\":{\"version\":\"1.4.1\",\"file\":\"downloads/tally/bravara-tally-1.4.1.exe\",\"sha256\":\"0000000000000000000000000000000000000000000000000000000000000000\",\"bytes\":73400320},\"android\":{\"version\":\"0.2.6-dev\",\"file\":\"downloads/android/bravara-shop-dev.apk\",\"sha256\":\"0000000000000000000000000000000000000000000000000000000000000000\",\"bytes\":60576002,\"note\":\"Development build\"}}";
     private const string Zeros = "0000000000000000000000000000000000000000000000000000000000000000";
-    private const string TestKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEmXcb1bF3xADvdQOC5t6nL3yjklEUA4h6t7yFlHomKHvfmjRrT5VcuygB19I+gUHMQkwIQeGK1H88kxDMF5NyJg==";
-    private const string TestSig = "TI0UBzK5ds6YuG5slobzDO+ns9GXpzVGkvIoUzi+WOFduSgK2G3b62gerAXwwDssmh6ielx3ys0AvbqVRIUK3g==";
+    private const string TestKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEQHhKbKQTVhQ9IlDbLJxQWDXCSfOJTE24k/0hBvO/UalbR0TotgUJMWQZNBk1H+E+ugphUnqd/O9WyOLtLy27Mw==";
+    private const string TestSig = "XPVR+BLbjzpVd9q/wW/uIakHYEd73hUls6XwJQC7cIDrSItZCnSZk8cvxYW9fG6meBpAujQBIA+sTmpcPCiO6g==";
     // Bravara's own public key, which real manifests are signed with.
     private const string OwnKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEDNgILG816Hfw9/tNdwye2cjEYAjljz+pBRjbEbNKPb3rnfuXlyBFLSSqgtwKX158N5RHGKx6Y2/X1us0UBoMyQ==";
 
@@ -92,7 +92,7 @@ namespace PeldaRia {
         check(Signing.Usable(OwnKey) && Signing.Usable(TestKey), "Bravara's own key reads as a P-256 key");
         // Changing four Base64 characters inside the key's coordinates keeps the encoding readable
         // but moves the point off the curve.
-        check(!Signing.Usable(TestKey.Replace("mXcb", "AAAA")), "a key that is not a point on the curve is refused");
+        check(!Signing.Usable(TestKey.Replace("QHhK", "AAAA")), "a key that is not a point on the curve is refused");
       } catch (Exception e) {
         check(false, "signing: " + e.GetType().Name + ": " + e.Message);
       }

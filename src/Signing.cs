@@ -94,7 +94,7 @@ namespace PeldaRia
     {
         // The storage bucket. These objects are reachable on their own link, so nothing
         // below counts until its signature checks out.
-        public const string Bucket = "retail-store.example";
+        public const string Bucket = "garvonex-retail.firebasestorage.app";
         public const string ManifestPath = "downloads/manifest.signed.json";
 
         public static string PublicUrl(string path)
