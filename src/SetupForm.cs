@@ -32,7 +32,7 @@ namespace PeldaRia
         // "BravaraTallySetup (1).exe" or it carries a version, "BravaraTallySetup-1.1.0.exe".
         public static bool WantsTally(string fileName)
         {
-            return Regex.IsMatch(fileName ?? "", @"^BravaraTallySetup(-[0-9][0-9.]*)?( \(\d+\))?\.exe$", RegexOptions.IgnoreCase);
+            return Regex.IsMatch(fileName, @"^BravaraTallySetup(-[0-9][0-9.]*)?( \(\d+\))?\.exe$", RegexOptions.IgnoreCase);
         }
 
         public SetupForm(Options options)
@@ -54,8 +54,7 @@ namespace PeldaRia
             if (options.Mode == Mode.Update) tally = false;
             tallyBox.Checked = tally;
             desktopBox.Checked = !tally;
-            if (options.Mode == Mode.Update)
-                foreach (var c in new Control[] { desktopBox, tallyBox, folderBox, browseButton }) c.Enabled = false;
+            if (options.Mode == Mode.Update) Choose(false);
 
             browseButton.Click += delegate
             {
@@ -69,6 +68,13 @@ namespace PeldaRia
                 var run = engine;
                 if (run != null) run.Cancel();
             };
+        }
+
+        // Opens or closes the choices a person can change: closed while the work runs, and
+        // for good in update mode.
+        void Choose(bool open)
+        {
+            foreach (var c in new Control[] { desktopBox, tallyBox, folderBox, browseButton }) c.Enabled = open;
         }
 
         protected override void OnShown(EventArgs e)
@@ -95,7 +101,8 @@ namespace PeldaRia
             string folder = folderBox.Text.Trim();
             // An update gives Bravara, which started it, time to close.
             int wait = options.Mode == Mode.Update ? 30 : 0;
-            foreach (var c in new Control[] { desktopBox, tallyBox, folderBox, browseButton, installButton }) c.Enabled = false;
+            Choose(false);
+            installButton.Enabled = false;
             Progress("Checking Bravara’s list of downloads…", -1, false);
 
             worker = new Thread(() => Work(desktop, tally, folder, wait));
@@ -151,8 +158,8 @@ namespace PeldaRia
             status.Text = text;
             cancelButton.Enabled = true;
             cancelButton.Text = again ? "Cancel" : "Close";
-            if (!again || options.Mode == Mode.Update) { installButton.Enabled = again; return; }
-            foreach (var c in new Control[] { desktopBox, tallyBox, folderBox, browseButton, installButton }) c.Enabled = true;
+            installButton.Enabled = again;
+            if (again && options.Mode != Mode.Update) Choose(true);
         }
 
         void Progress(string text, double progress, bool cancellable)

@@ -8,20 +8,8 @@ namespace PeldaRia.Tests
 {
     // The install behind the signature check: the list parsed as SetupForm gets it once
     // verified, and the real Engine run on it against the storage stand-in.
-    public class EngineTests : IDisposable
+    public class EngineTests : OnACleanMachine
     {
-        readonly string storage = Given.Folder();
-        readonly string root = Given.Folder();
-        readonly StorageServer server;
-
-        public EngineTests()
-        {
-            Given.CleanMachine();
-            server = new StorageServer(storage);
-        }
-
-        public void Dispose() { server.Dispose(); }
-
         static Engine For(string list, string root, Report report = null)
         {
             return new Engine(Manifest.Parse(list), root, report ?? delegate { }, message => false);

@@ -88,6 +88,16 @@ namespace PeldaRia.Tests
                 };
         }
 
+        // Runs xdotool, which finds and drives the windows on the display, and gives its answer.
+        public static string Xdotool(string arguments)
+        {
+            using (var x = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                Assert.True(x.WaitForExit(30000), "no window");
+                return x.StandardOutput.ReadToEnd().Trim();
+            }
+        }
+
         // The built program started as a user starts it, from the output folder with that
         // folder on PATH, so the stand-ins for cmd.exe and PING.EXE are found.
         public static Process Start(string exe, string arguments)
@@ -99,5 +109,21 @@ namespace PeldaRia.Tests
             start.EnvironmentVariables["PATH"] = Here + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             return Process.Start(start);
         }
+    }
+
+    // A machine with nothing of Bravara's on it, and the storage stand-in serving a folder.
+    public abstract class OnACleanMachine : IDisposable
+    {
+        internal readonly string storage = Given.Folder();
+        internal readonly string root = Given.Folder();
+        internal readonly StorageServer server;
+
+        protected OnACleanMachine()
+        {
+            Given.CleanMachine();
+            server = new StorageServer(storage);
+        }
+
+        public void Dispose() { server.Dispose(); }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Microsoft.Win32;
@@ -9,22 +8,14 @@ namespace PeldaRia.Tests
 {
     // /uninstall, run as the built program on a folder the real Engine installed, its
     // questions answered at the keyboard as a person answers them.
-    public class UninstallTests : IDisposable
+    public class UninstallTests : OnACleanMachine
     {
-        readonly string storage = Given.Folder();
-        readonly string root = Given.Folder();
-        readonly StorageServer server;
-
         public UninstallTests()
         {
-            Given.CleanMachine();
-            server = new StorageServer(storage);
             new Engine(Manifest.Parse(Given.List(storage, "0.1.1")), root, delegate { }, message => false).Run(true, true, 0);
             // An install from the window copies the program that ran it into the folder.
             File.Copy(Path.Combine(Given.Here, "PeldaRia.exe"), Paths.SetupCopy(root), true);
         }
-
-        public void Dispose() { server.Dispose(); }
 
         // Starts the program with /uninstall and answers each message box it shows with a key.
         static int Uninstall(string exe, string product, params string[] keys)
@@ -38,24 +29,14 @@ namespace PeldaRia.Tests
                     for (var end = DateTime.Now.AddSeconds(30); box == "" || box == answered; Thread.Sleep(200))
                     {
                         Assert.True(DateTime.Now < end, "no message box");
-                        box = Xdotool("search --name ^Bravara$");
+                        box = Given.Xdotool("search --name ^Bravara$");
                     }
                     Thread.Sleep(500);
-                    Xdotool("windowfocus --sync " + box + " key " + key);
+                    Given.Xdotool("windowfocus --sync " + box + " key " + key);
                     answered = box;
                 }
                 Assert.True(run.WaitForExit(60000));
                 return run.ExitCode;
-            }
-        }
-
-        static string Xdotool(string arguments)
-        {
-            using (var x = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                var output = x.StandardOutput.ReadToEnd().Trim();
-                x.WaitForExit();
-                return output;
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -89,29 +88,31 @@ namespace PeldaRia.Tests
             using (var window = Given.Start(exe, ""))
                 try
                 {
-                    var find = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name \"^Bravara setup$\" getwindowgeometry --shell")
-                    { UseShellExecute = false, RedirectStandardOutput = true });
-                    Assert.True(find.WaitForExit(20000));
-                    var at = find.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Contains('=')).ToDictionary(l => l.Split('=')[0], l => int.Parse(l.Split('=')[1]));
-                    Thread.Sleep(1000);   // painted
-                    // The boxes stand at 16 and 42 pixels down; a tick is dark inside the box.
-                    return new[] { 16, 42 }.Select(y =>
+                    var at = Given.Xdotool("search --sync --name \"^Bravara setup$\" getwindowgeometry --shell").Split('\n')
+                        .Where(l => l.Contains('=')).ToDictionary(l => l.Split('=')[0], l => int.Parse(l.Split('=')[1]));
+                    // The boxes stand at 16 and 42 pixels down: a tick is a few dark pixels inside
+                    // the box, and all dark is the screen before the window is painted.
+                    Func<int, int> dark = y =>
                     {
                         using (var box = new Bitmap(16, 16))
                         {
                             using (var g = Graphics.FromImage(box)) g.CopyFromScreen(at["X"] + 20, at["Y"] + y, 0, 0, box.Size);
-                            int dark = 0;
+                            int n = 0;
                             for (int i = 0; i < 16; i++)
                                 for (int j = 0; j < 16; j++)
                                 {
                                     var c = box.GetPixel(i, j);
-                                    if (c.R + c.G + c.B < 200) dark++;
+                                    if (c.R + c.G + c.B < 200) n++;
                                 }
-                            return dark > 8;
+                            return n;
                         }
-                    }).ToArray();
+                    };
+                    for (var end = DateTime.Now.AddSeconds(20); (dark(16) > 100 || dark(42) > 100) && DateTime.Now < end; )
+                        Thread.Sleep(200);
+                    Thread.Sleep(500);
+                    return new[] { dark(16) > 8, dark(42) > 8 };
                 }
-                finally { window.Kill(); }
+                finally { window.Kill(); window.WaitForExit(); }
         }
     }
 }
