@@ -10,11 +10,6 @@ namespace PeldaRia.Tests
     // verified, and the real Engine run on it against the storage stand-in.
     public class EngineTests : OnACleanMachine
     {
-        static Engine For(string list, string root, Report report = null)
-        {
-            return new Engine(Manifest.Parse(list), root, report ?? delegate { }, message => false);
-        }
-
         static string Installed(string root) { return File.ReadAllText(Paths.StateFile(root)); }
 
         static object Value(string key, string name)

@@ -45,7 +45,6 @@ namespace PeldaRia.Tests
         public static string List(string storage, string desktopVersion, string extra = null, int extraBytes = 1)
         {
             var zip = Put(storage, "downloads/desktop/bravara-desktop-" + desktopVersion + ".zip");
-            Directory.CreateDirectory(Path.GetDirectoryName(zip));
             File.Delete(zip);
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
@@ -60,8 +59,6 @@ namespace PeldaRia.Tests
             }
             var tally = Put(storage, "downloads/tally/bravara-tally-1.4.1.exe");
             var setup = Put(storage, "downloads/setup/PeldaRia-1.1.1.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(tally));
-            Directory.CreateDirectory(Path.GetDirectoryName(setup));
             File.Copy(Path.Combine(Here, "bravara-tally.exe"), tally, true);
             File.Copy(Path.Combine(Here, "PeldaRia.exe"), setup, true);
             return new JavaScriptSerializer().Serialize(new Dictionary<string, object>
@@ -73,7 +70,12 @@ namespace PeldaRia.Tests
             });
         }
 
-        static string Put(string storage, string path) { return Path.Combine(storage, Downloads.Bucket, path); }
+        static string Put(string storage, string path)
+        {
+            var file = Path.Combine(storage, Downloads.Bucket, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            return file;
+        }
 
         static Dictionary<string, object> Entry(string storage, string file, string version)
         {
@@ -125,5 +127,11 @@ namespace PeldaRia.Tests
         }
 
         public void Dispose() { server.Dispose(); }
+
+        // The Engine as SetupForm hands the list over once it is verified.
+        internal static Engine For(string list, string root, Report report = null)
+        {
+            return new Engine(Manifest.Parse(list), root, report ?? delegate { }, message => false);
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace PeldaRia.Tests
     {
         public UninstallTests()
         {
-            new Engine(Manifest.Parse(Given.List(storage, "0.1.1")), root, delegate { }, message => false).Run(true, true, 0);
+            For(Given.List(storage, "0.1.1"), root).Run(true, true, 0);
             // An install from the window copies the program that ran it into the folder.
             File.Copy(Path.Combine(Given.Here, "PeldaRia.exe"), Paths.SetupCopy(root), true);
         }
