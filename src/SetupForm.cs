@@ -62,12 +62,14 @@ namespace PeldaRia
                     if (browse.ShowDialog(this) == DialogResult.OK) folderBox.Text = browse.SelectedPath;
             };
             installButton.Click += delegate { Install(); };
-            cancelButton.Click += delegate
-            {
-                if (worker == null) { Close(); return; }
-                var run = engine;
-                if (run != null) run.Cancel();
-            };
+            cancelButton.Click += delegate { if (worker == null) Close(); else Stop(); };
+        }
+
+        // Cancels the work once the Engine has it; before that, Work checks closing itself.
+        void Stop()
+        {
+            var run = engine;
+            if (run != null) run.Cancel();
         }
 
         // Opens or closes the choices a person can change: closed while the work runs, and
@@ -88,8 +90,7 @@ namespace PeldaRia
             if (worker != null)
             {
                 closing = true;
-                var run = engine;
-                if (run != null) run.Cancel();
+                Stop();
                 e.Cancel = true;
             }
             base.OnFormClosing(e);
