@@ -125,7 +125,7 @@ namespace PeldaRia
                 // Runs whatever was skipped, so the chosen folder is noted even on a run
                 // where neither product changed.
                 CopySetup();
-                using (var k = Registry.CurrentUser.CreateSubKey("Software\\Bravara\\Setup"))
+                using (var k = Registry.CurrentUser.CreateSubKey(Paths.SetupKey))
                     k.SetValue("InstallRoot", root);
 
                 state.Save();
@@ -324,7 +324,7 @@ namespace PeldaRia
             Shortcuts.Make(Paths.DesktopStartMenuShortcut, exe, "", dir, "Bravara for Windows, the billing till");
             Shortcuts.Make(Paths.DesktopDesktopShortcut, exe, "", dir, "Bravara for Windows, the billing till");
 
-            using (var k = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\BravaraDesktop"))
+            using (var k = Registry.CurrentUser.CreateSubKey(Paths.DesktopKey))
             {
                 // Capped at int.MaxValue because EstimatedSize is a DWORD in kilobytes.
                 int sizeKb = (int)Math.Min(int.MaxValue, FolderBytes(dir) / 1024);

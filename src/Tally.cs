@@ -85,7 +85,7 @@ namespace PeldaRia
             Shortcuts.Make(Paths.TallyStartMenuShortcut, Paths.TallyExe, "",
                 Paths.TallyDir, "Puts each day’s Bravara bills into TallyPrime");
 
-            using (var k = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\BravaraTallyConnector"))
+            using (var k = Registry.CurrentUser.CreateSubKey(Paths.TallyKey))
             {
                 k.SetValue("DisplayName", "Bravara Tally Connector");
                 k.SetValue("DisplayVersion", version);

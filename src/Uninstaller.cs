@@ -62,7 +62,7 @@ namespace PeldaRia
             Engine.DeleteDirectory(Paths.DesktopDir(root));
             Shortcuts.Remove(Paths.DesktopStartMenuShortcut);
             Shortcuts.Remove(Paths.DesktopDesktopShortcut);
-            Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\BravaraDesktop", false);
+            Registry.CurrentUser.DeleteSubKeyTree(Paths.DesktopKey, false);
             return true;
         }
 
@@ -80,7 +80,7 @@ namespace PeldaRia
             Shortcuts.Remove(Paths.TallyStartupShortcut);
             Shortcuts.Remove(Paths.TallySyncShortcut);
             Shortcuts.Remove(Paths.TallyStartMenuShortcut);
-            Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\BravaraTallyConnector", false);
+            Registry.CurrentUser.DeleteSubKeyTree(Paths.TallyKey, false);
 
             // Gives the connector a few seconds to remove its own folder before whatever
             // is left is removed from here.
@@ -102,7 +102,7 @@ namespace PeldaRia
 
             // The noted install folder goes as well, or a later install would read a
             // folder that no longer exists.
-            Registry.CurrentUser.DeleteSubKeyTree("Software\\Bravara\\Setup", false);
+            Registry.CurrentUser.DeleteSubKeyTree(Paths.SetupKey, false);
 
             var keep = Paths.SetupCopy(root);
             if (Paths.Same(Application.ExecutablePath, keep))
