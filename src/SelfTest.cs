@@ -19,8 +19,6 @@ namespace PeldaRia {
     private const string Zeros = "0000000000000000000000000000000000000000000000000000000000000000";
     private const string TestKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEQHhKbKQTVhQ9IlDbLJxQWDXCSfOJTE24k/0hBvO/UalbR0TotgUJMWQZNBk1H+E+ugphUnqd/O9WyOLtLy27Mw==";
     private const string TestSig = "XPVR+BLbjzpVd9q/wW/uIakHYEd73hUls6XwJQC7cIDrSItZCnSZk8cvxYW9fG6meBpAujQBIA+sTmpcPCiO6g==";
-    // Bravara's own public key, which real manifests are signed with.
-    private const string OwnKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEDNgILG816Hfw9/tNdwye2cjEYAjljz+pBRjbEbNKPb3rnfuXlyBFLSSqgtwKX158N5RHGKx6Y2/X1us0UBoMyQ==";
 
     [DllImport("kernel32.dll")] private static extern bool AttachConsole(int processId);
 
@@ -53,7 +51,7 @@ namespace PeldaRia {
         if (!passed) ok = false;
       };
 
-      log.AppendLine("Peldaria 1.1.1 self-test");
+      log.AppendLine("Peldaria " + Program.Version + " self-test");
 
       // Signing: a manifest signed in Node with the test key must verify here,
       // byte for byte, and anything else must be refused.
@@ -72,7 +70,7 @@ namespace PeldaRia {
 
         // The envelope and signature are unchanged and only the key differs, so this proves that
         // verification depends on the key given.
-        check(Refused(delegate { Signing.Open(signed, OwnKey); }),
+        check(Refused(delegate { Signing.Open(signed, Signing.PublicKey); }),
           "the same manifest is refused under Bravara's key, which did not sign it");
         // Only the manifest bytes change and the old signature stays, so a pass shows the
         // signature covers the content.
@@ -89,7 +87,7 @@ namespace PeldaRia {
         check(Refused(delegate { Signing.Open(Sample, TestKey); }), "a plain, unsigned manifest is refused");
         check(Refused(delegate { Signing.Open("<html>Not found</html>", TestKey); }), "a page that is not a manifest is refused");
 
-        check(Signing.Usable(OwnKey) && Signing.Usable(TestKey), "Bravara's own key reads as a P-256 key");
+        check(Signing.Usable(Signing.PublicKey) && Signing.Usable(TestKey), "Bravara's own key reads as a P-256 key");
         // Changing four Base64 characters inside the key's coordinates keeps the encoding readable
         // but moves the point off the curve.
         check(!Signing.Usable(TestKey.Replace("QHhK", "AAAA")), "a key that is not a point on the curve is refused");
@@ -104,7 +102,7 @@ namespace PeldaRia {
           string file = File.ReadAllText(options.SelfTestFile);
           bool wasSigned = file.Contains("\"sig\"");
           Manifest published = wasSigned
-            ? Manifest.Parse(Encoding.UTF8.GetString(Signing.Open(file, OwnKey)))
+            ? Manifest.Parse(Encoding.UTF8.GetString(Signing.Open(file, Signing.PublicKey)))
             : Manifest.Parse(file);
           check(true, (wasSigned ? "signed manifest verified with Bravara's key and parsed (" : "unsigned manifest parsed, not verified (") + options.SelfTestFile + "), updated " + published.UpdatedAt);
           check(published.Setup != null, "setup " + (published.Setup == null ? "missing" : published.Setup.Version + " " + published.Setup.Url));
