@@ -14,12 +14,12 @@ namespace PeldaRia
             var web = error as WebException;
             if (web != null)
             {
-                var status = web.Response as HttpWebResponse;
+                var response = web.Response as HttpWebResponse;
                 // An HTTP status is checked before the transport status, since a response means
                 // the server was reached.
-                if (status != null && status.StatusCode == HttpStatusCode.NotFound)
+                if (response != null && response.StatusCode == HttpStatusCode.NotFound)
                     return "Bravara’s download isn’t there right now. Try again in a few minutes.";
-                if (status != null) return "Bravara’s download server didn’t answer properly (" + (int)status.StatusCode + "). Try again in a few minutes.";
+                if (response != null) return "Bravara’s download server didn’t answer properly (" + (int)response.StatusCode + "). Try again in a few minutes.";
                 if (web.Status == WebExceptionStatus.TrustFailure || web.Status == WebExceptionStatus.SecureChannelFailure)
                     return "This computer couldn’t make a safe connection to Bravara. Check that its date and time are right, then try again.";
                 return "Couldn’t reach Bravara. Check that this computer is connected to the internet, then try again.";

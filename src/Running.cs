@@ -24,13 +24,13 @@ namespace PeldaRia
         // One whose path can no longer be read still counts as running.
         public static bool Desktop(string root)
         {
-            var exe = Path.GetFullPath(Paths.DesktopDir(root)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var prefix = Path.GetFullPath(Paths.DesktopDir(root)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             int session = Session;
             foreach (var p in Process.GetProcessesByName("Bravara"))
                 using (p)
                 {
                     if (!Mine(p, session)) continue;
-                    try { if (p.MainModule.FileName.StartsWith(exe, StringComparison.OrdinalIgnoreCase)) return true; }
+                    try { if (p.MainModule.FileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return true; }
                     catch (Exception) { return true; }
                 }
             return false;

@@ -62,11 +62,11 @@ namespace PeldaRia {
         // The bytes must come back identical to Sample, because the signature covers these exact
         // bytes and any re-encoding would break it.
         check(Encoding.UTF8.GetString(opened) == Sample, "a manifest signed in Node verifies here, and its exact bytes come back");
-        Manifest of = Manifest.Parse(Encoding.UTF8.GetString(opened));
-        check(of.Setup != null && of.Setup.Version == "1.1.0", "the signed manifest parses, setup " + (of.Setup == null ? "missing" : of.Setup.Version + " " + of.Setup.Url));
-        check(of.Desktop.Version == "0.1.1" && of.Tally.Version == "1.4.1",
-          "desktop " + of.Desktop.Version + ", tally " + of.Tally.Version);
-        check(of.Setup.Url == "https://firebasestorage.googleapis.com/v0/b/garvonex-retail.firebasestorage.app/o/downloads%2Fsetup%2FPeldaRia-1.1.0.exe?alt=media", "the versioned setup is fetched from the bucket");
+        Manifest parsed = Manifest.Parse(Encoding.UTF8.GetString(opened));
+        check(parsed.Setup != null && parsed.Setup.Version == "1.1.0", "the signed manifest parses, setup " + (parsed.Setup == null ? "missing" : parsed.Setup.Version + " " + parsed.Setup.Url));
+        check(parsed.Desktop.Version == "0.1.1" && parsed.Tally.Version == "1.4.1",
+          "desktop " + parsed.Desktop.Version + ", tally " + parsed.Tally.Version);
+        check(parsed.Setup.Url == "https://firebasestorage.googleapis.com/v0/b/garvonex-retail.firebasestorage.app/o/downloads%2Fsetup%2FPeldaRia-1.1.0.exe?alt=media", "the versioned setup is fetched from the bucket");
 
         // The envelope and signature are unchanged and only the key differs, so this proves that
         // verification depends on the key given.
@@ -156,14 +156,14 @@ namespace PeldaRia {
         MemoryStream packed = new MemoryStream();
         // leaveOpen is true so that disposing the compressor flushes the final block without
         // closing packed, which is read back next.
-        using (System.IO.Compression.DeflateStream d = new System.IO.Compression.DeflateStream(packed, System.IO.Compression.CompressionMode.Compress, true)) {
-          d.Write(raw, 0, raw.Length);
+        using (System.IO.Compression.DeflateStream deflate = new System.IO.Compression.DeflateStream(packed, System.IO.Compression.CompressionMode.Compress, true)) {
+          deflate.Write(raw, 0, raw.Length);
         }
         // The stream must be rewound, or the decompressor starts at the end and reads nothing.
         packed.Position = 0;
         MemoryStream back = new MemoryStream();
-        using (System.IO.Compression.DeflateStream i = new System.IO.Compression.DeflateStream(packed, System.IO.Compression.CompressionMode.Decompress)) {
-          i.CopyTo(back);
+        using (System.IO.Compression.DeflateStream inflate = new System.IO.Compression.DeflateStream(packed, System.IO.Compression.CompressionMode.Decompress)) {
+          inflate.CopyTo(back);
         }
         check(Encoding.UTF8.GetString(back.ToArray()) == Sample, "unzipping still works with the narrowed DLL search");
       } catch (Exception e) { check(false, "unzipping: " + e.GetType().Name + ": " + e.Message); }

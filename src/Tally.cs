@@ -105,8 +105,8 @@ namespace PeldaRia
         // it has exited.
         public static void OpenForPairing(string setupCopy, string version)
         {
-            var exe = new ProcessStartInfo(Paths.TallyExe) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Paths.TallyDir };
-            var process = Process.Start(exe);
+            var startInfo = new ProcessStartInfo(Paths.TallyExe) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Paths.TallyDir };
+            var process = Process.Start(startInfo);
             if (process == null) return;
 
             // Waits on a thread of its own so Setup carries on meanwhile; not a background

@@ -104,18 +104,18 @@ namespace PeldaRia
             // folder that no longer exists.
             Registry.CurrentUser.DeleteSubKeyTree(Paths.SetupKey, false);
 
-            var keep = Paths.SetupCopy(root);
-            if (Paths.Same(Application.ExecutablePath, keep))
+            var setupCopy = Paths.SetupCopy(root);
+            if (Paths.Same(Application.ExecutablePath, setupCopy))
             {
                 // ping rather than timeout, because timeout refuses to run without stdin
                 var cleanup = new ProcessStartInfo(Paths.Cmd,
-                    "/d /c " + Paths.Ping + " 127.0.0.1 -n 3 >nul & del /f /q \"" + keep + "\" & rmdir \"" + root + "\"")
+                    "/d /c " + Paths.Ping + " 127.0.0.1 -n 3 >nul & del /f /q \"" + setupCopy + "\" & rmdir \"" + root + "\"")
                 { UseShellExecute = false, CreateNoWindow = true };
                 Process.Start(cleanup);
             }
             else
             {
-                try { File.Delete(keep); } catch (Exception) { }
+                try { File.Delete(setupCopy); } catch (Exception) { }
                 try { Directory.Delete(root, false); } catch (Exception) { }
             }
         }
