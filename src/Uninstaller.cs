@@ -16,7 +16,6 @@ namespace PeldaRia
             // Operates on the folder this copy of Setup is standing in when a state file
             // there says it is an install folder, and on the default folder otherwise.
             var here = Path.GetDirectoryName(Application.ExecutablePath);
-            // Uses the folder Setup is run from when it holds a state file, else the default root.
             var root = File.Exists(Paths.StateFile(here)) ? here : Paths.Root;
 
             // A removal can be started by accident, and nothing here takes it back.
